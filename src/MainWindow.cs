@@ -1097,7 +1097,7 @@ namespace GamingSession
 
         private static string Flag(CheckBox box) { return box.IsChecked == true ? "1" : "0"; }
 
-        private static bool IsDigits(string s)
+        internal static bool IsDigits(string s)
         {
             foreach (char c in s) if (c < '0' || c > '9') return false;
             // An empty string is not counted as digits.
