@@ -55,8 +55,7 @@ namespace GamingSession
                     {
                         game.Exe = target;
                         game.Args = link.Arguments;
-                        string dir = link.WorkingDirectory;
-                        game.WorkDir = dir.Length > 0 ? dir : Path.GetDirectoryName(target);
+                        game.WorkDir = link.WorkingDirectory;
                     }
                     else
                     {
@@ -70,7 +69,7 @@ namespace GamingSession
                     foreach (string line in File.ReadAllLines(full))
                     {
                         if (line.StartsWith("URL=", StringComparison.OrdinalIgnoreCase)) url = line.Substring(4).Trim();
-                        else if (line.StartsWith("IconFile=", StringComparison.OrdinalIgnoreCase) && File.Exists(line.Substring(9).Trim())) iconFile = line.Substring(9).Trim();
+                        else if (line.StartsWith("IconFile=", StringComparison.OrdinalIgnoreCase)) iconFile = line.Substring(9).Trim();
                     }
                     // A web link opens a browser, not a game.
                     if (string.IsNullOrEmpty(url) || url.StartsWith("http:", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https:", StringComparison.OrdinalIgnoreCase)) return null;
@@ -83,8 +82,10 @@ namespace GamingSession
                     // A shortcut and the .exe it starts are one game.
                     game.Key = game.Exe.ToLowerInvariant();
                     iconFile = game.Exe;
+                    // Games load their files from their own folder when the entry names none.
+                    if (string.IsNullOrEmpty(game.WorkDir)) game.WorkDir = Path.GetDirectoryName(game.Exe);
                 }
-                game.Icon = IconOf(iconFile);
+                game.Icon = IconOf(File.Exists(iconFile) ? iconFile : full);
                 return game;
             }
             catch { return null; }
