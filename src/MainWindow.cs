@@ -749,7 +749,6 @@ namespace GamingSession
         // Watches the game, then minimizes the window and hands its memory back while out of sight.
         private void GoQuiet()
         {
-            EventHandler onExit = null;
             // The process is captured so that a late Exited event from an earlier game cannot end
             // tracking of a newer one. Exited fires on a worker thread, which is why it is
             // marshalled to the dispatcher.
@@ -759,7 +758,7 @@ namespace GamingSession
                 try
                 {
                     watched.EnableRaisingEvents = true;
-                    watched.Exited += onExit = delegate { Dispatcher.BeginInvoke((Action)delegate
+                    watched.Exited += delegate { Dispatcher.BeginInvoke((Action)delegate
                     {
                         if (gameProcess == watched) GameEnded();
                     }); };
