@@ -163,7 +163,7 @@ namespace GamingSession
                 Height = 64,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 14, 0),
-                RenderTransform = new SkewTransform(-16, 0) { },
+                RenderTransform = new SkewTransform(-16, 0),
                 RenderTransformOrigin = new Point(0.5, 1),
                 Visibility = hc ? Visibility.Collapsed : Visibility.Visible
             };
@@ -336,7 +336,7 @@ namespace GamingSession
                 VerticalAlignment = VerticalAlignment.Center
             };
             // The bolt simply takes the button text's colour, dark on a bright ready button and light everywhere else.
-            startIcon.SetBinding(Shape.FillProperty, new System.Windows.Data.Binding
+            startIcon.SetBinding(Shape.FillProperty, new Binding
             {
                 Path = new PropertyPath(TextElement.ForegroundProperty),
                 RelativeSource = new RelativeSource(RelativeSourceMode.Self)
@@ -987,7 +987,7 @@ namespace GamingSession
                 Margin = new Thickness(8, 1, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            arrow.SetBinding(Shape.StrokeProperty, new System.Windows.Data.Binding
+            arrow.SetBinding(Shape.StrokeProperty, new Binding
             {
                 Path = new PropertyPath(TextElement.ForegroundProperty),
                 RelativeSource = new RelativeSource(RelativeSourceMode.Self)
